@@ -110,6 +110,7 @@ public partial class SetupWindow : Window
         {
             // Запрос Windows отклонён: своё окно не закрываем.
             Status.Text = "Запрос Windows не подтвердили. Нажмите «Установить» ещё раз. Окно на месте.";
+            Bar.IsIndeterminate = false;
             return false;
         }
     }
@@ -376,7 +377,7 @@ public partial class SetupWindow : Window
         });
     }
 
-    private static void WriteProgress(double fraction, string line)
+    internal static void WriteProgress(double fraction, string line)
     {
         // Ход пишется в общий файл: его читает окно, запущенное без прав администратора.
         try
