@@ -14,6 +14,8 @@ public partial class SetupWindow : Window
 
     private bool _finished;
 
+    private bool _refused;
+
     private System.DateTime _progressAfter;
 
     private string _step = "";
@@ -140,8 +142,10 @@ public partial class SetupWindow : Window
         if (!Program.IsElevated())
         {
             // Запущены с параметром, но без прав администратора: Windows их не дала.
-            if (Program.RunInstall || Program.Uninstall)
+            // Один раз: следующее нажатие уже запрашивает права.
+            if ((Program.RunInstall || Program.Uninstall) && !_refused)
             {
+                _refused = true;
                 Status.Text = "Windows не дала права. Нажмите «Установить» ещё раз и подтвердите запрос.";
                 Bar.IsIndeterminate = false;
                 _running = false;
