@@ -16,7 +16,7 @@ public partial class SetupWindow : Window
 
     private bool _refused;
 
-    private System.DateTime _progressAfter;
+    private DateTime _progressAfter;
 
     private string _step = "";
 
@@ -81,11 +81,11 @@ public partial class SetupWindow : Window
         {
             // The start time is set before the old files are deleted. Both checks in the watcher
             // compare file times with this moment, so only files from this attempt are read.
-            _progressAfter = System.DateTime.UtcNow;
+            _progressAfter = DateTime.UtcNow;
             // Старый файл хода с прошлой установки не должен сразу показать 100%.
             try
             {
-                File.Delete(BravoTro.Setup.Installer.ProgressPath);
+                File.Delete(Installer.ProgressPath);
                 File.Delete(Path.Combine(Path.GetTempPath(), "BravoTro-Setup-error.txt"));
             }
             catch (Exception) { }
@@ -99,7 +99,7 @@ public partial class SetupWindow : Window
             };
             // With UseShellExecute and the runas verb, Windows shows its elevation prompt.
             // Declining it raises Win32Exception, which is handled below.
-            var started = System.Diagnostics.Process.Start(psi);
+            var started = Process.Start(psi);
             if (started == null)
             {
                 Status.Text = "Окно установки не открылось. Нажмите «Установить» ещё раз.";
@@ -183,9 +183,9 @@ public partial class SetupWindow : Window
             await Task.Run(() =>
             {
                 if (install)
-                    BravoTro.Setup.Installer.Install((line, fraction) => Report(line, fraction), desktop);
+                    Installer.Install((line, fraction) => Report(line, fraction), desktop);
                 else
-                    BravoTro.Setup.Installer.Remove(line => Report(line, -1));
+                    Installer.Remove(line => Report(line, -1));
             });
 
             Bar.IsIndeterminate = false;
@@ -196,7 +196,7 @@ public partial class SetupWindow : Window
 
             // Установленная программа сразу открывается в той же Windows-сессии.
             if (install && !Program.Uninstall)
-                BravoTro.Setup.Installer.LaunchApp();
+                Installer.LaunchApp();
             _finished = true;
             Topmost = false;
             InstallButton.Content = "Закрыть";
@@ -205,7 +205,7 @@ public partial class SetupWindow : Window
             // button to Close.
             WriteProgress(1, Status.Text);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _running = false;
             Bar.IsIndeterminate = false;
@@ -235,10 +235,10 @@ public partial class SetupWindow : Window
         Bar.IsIndeterminate = true;
         Status.Text = "Идёт установка. Окно одно, полоска сейчас пойдёт.";
 
-        var started = System.DateTime.UtcNow;
+        var started = DateTime.UtcNow;
         // Polling stops after 20 minutes without a final or error entry, and the buttons come back
         // so the user can try again.
-        while ((System.DateTime.UtcNow - started).TotalMinutes < 20)
+        while ((DateTime.UtcNow - started).TotalMinutes < 20)
         {
             // Окно установки закрылось до 100 процентов: на экране не оставляем
             // пустую полоску, а пишем понятный результат этой же установки.
@@ -284,7 +284,7 @@ public partial class SetupWindow : Window
                 {
                     // Шаг без доли: полоска крутится, подпись меняется.
                     Bar.IsIndeterminate = true;
-                    if (!string.Equals(Status.Text, text2, System.StringComparison.Ordinal))
+                    if (!string.Equals(Status.Text, text2, StringComparison.Ordinal))
                     {
                         Status.Text = text2;
                         Log.Text += text2 + "\n";
@@ -297,10 +297,10 @@ public partial class SetupWindow : Window
                 Bar.IsIndeterminate = false;
                 // The fraction is shown as a percentage clamped to 0..100. For example, 0.437
                 // shows 44% and 1.2 shows 100%, so an out-of-range value never reaches the bar.
-                var pct = System.Math.Clamp(fraction * 100, 0, 100);
+                var pct = Math.Clamp(fraction * 100, 0, 100);
                 Bar.Value = pct;
                 Remember(text2);
-                Status.Text = text2 + " — " + ((int)System.Math.Round(pct)) + "%";
+                Status.Text = text2 + " — " + ((int)Math.Round(pct)) + "%";
 
                 if (fraction >= 1)
                 {
@@ -330,11 +330,11 @@ public partial class SetupWindow : Window
         line = "";
         try
         {
-            using var stream = new FileStream(BravoTro.Setup.Installer.ProgressPath,
+            using var stream = new FileStream(Installer.ProgressPath,
                 FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             // A progress file written more than a second before this attempt started belongs to an
             // earlier run and is ignored; the one-second slack allows for coarse file timestamps.
-            if (File.GetLastWriteTimeUtc(BravoTro.Setup.Installer.ProgressPath) < _progressAfter.AddSeconds(-1))
+            if (File.GetLastWriteTimeUtc(Installer.ProgressPath) < _progressAfter.AddSeconds(-1))
                 return false;
             using var reader = new StreamReader(stream);
             var first = reader.ReadLine();
@@ -345,7 +345,7 @@ public partial class SetupWindow : Window
             line = second;
             return true;
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             // Файл может быть открыт записью в ту же долю секунды: просто читаем в
             // следующий раз, а не показываем пользователю ложную ошибку.
@@ -357,7 +357,7 @@ public partial class SetupWindow : Window
     {
         // Empty captions and repeats of the last step are left out of the log.
         if (line.Length == 0) return;
-        if (string.Equals(_step, line, System.StringComparison.Ordinal)) return;
+        if (string.Equals(_step, line, StringComparison.Ordinal)) return;
         _step = line;
         Log.Text += line + "\n";
     }
@@ -371,12 +371,12 @@ public partial class SetupWindow : Window
         {
             Remember(line);
             Status.Text = fraction >= 0
-                ? line + " — " + (int)System.Math.Round(System.Math.Clamp(fraction * 100, 0, 100)) + "%"
+                ? line + " — " + (int)Math.Round(Math.Clamp(fraction * 100, 0, 100)) + "%"
                 : line;
             if (fraction >= 0)
             {
                 Bar.IsIndeterminate = false;
-                Bar.Value = System.Math.Clamp(fraction * 100, 0, 100);
+                Bar.Value = Math.Clamp(fraction * 100, 0, 100);
             }
         });
     }
@@ -391,7 +391,7 @@ public partial class SetupWindow : Window
             // exactly two lines: the fraction, then the text.
             var text = fraction.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)
                 + "\n" + line.Replace('\n', ' ');
-            File.WriteAllText(BravoTro.Setup.Installer.ProgressPath, text);
+            File.WriteAllText(Installer.ProgressPath, text);
         }
         catch
         {
