@@ -258,7 +258,7 @@ public partial class SetupWindow : Window
                 return;
             }
 
-            if (ReadProgress(out var fraction, out var text2))
+            if (ReadProgress(out var fraction, out var line))
             {
                 // The elevated copy writes -2 when it stops with an error, and -1 for a step
                 // without a fraction. Comparing with -1.5 keeps the two apart, even though the
@@ -268,8 +268,8 @@ public partial class SetupWindow : Window
                     // Стоп со своей причиной: не ждём до конца с пустой полоской,
                     // а сразу пишем суть.
                     Bar.IsIndeterminate = false;
-                    Status.Text = "Установка остановилась. " + text2;
-                    Log.Text += text2 + "\n";
+                    Status.Text = "Установка остановилась. " + line;
+                    Log.Text += line + "\n";
                     _running = false;
                     InstallButton.IsEnabled = true;
                     RemoveButton.IsEnabled = true;
@@ -284,10 +284,10 @@ public partial class SetupWindow : Window
                 {
                     // Шаг без доли: полоска крутится, подпись меняется.
                     Bar.IsIndeterminate = true;
-                    if (!string.Equals(Status.Text, text2, StringComparison.Ordinal))
+                    if (!string.Equals(Status.Text, line, StringComparison.Ordinal))
                     {
-                        Status.Text = text2;
-                        Log.Text += text2 + "\n";
+                        Status.Text = line;
+                        Log.Text += line + "\n";
                     }
                     await Task.Delay(400);
                     continue;
@@ -299,8 +299,8 @@ public partial class SetupWindow : Window
                 // shows 44% and 1.2 shows 100%, so an out-of-range value never reaches the bar.
                 var pct = Math.Clamp(fraction * 100, 0, 100);
                 Bar.Value = pct;
-                Remember(text2);
-                Status.Text = text2 + " — " + ((int)Math.Round(pct)) + "%";
+                Remember(line);
+                Status.Text = line + " — " + ((int)Math.Round(pct)) + "%";
 
                 if (fraction >= 1)
                 {
