@@ -183,7 +183,7 @@ public partial class SetupWindow : Window
             await Task.Run(() =>
             {
                 if (install)
-                    Installer.Install((line, fraction) => Report(line, fraction), desktop);
+                    Installer.Install(Report, desktop);
                 else
                     Installer.Remove(line => Report(line, -1));
             });
@@ -300,7 +300,7 @@ public partial class SetupWindow : Window
                 var pct = Math.Clamp(fraction * 100, 0, 100);
                 Bar.Value = pct;
                 Remember(line);
-                Status.Text = line + " — " + ((int)Math.Round(pct)) + "%";
+                Status.Text = line + " — " + (int)Math.Round(pct) + "%";
 
                 if (fraction >= 1)
                 {
